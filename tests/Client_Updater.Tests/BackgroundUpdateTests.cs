@@ -7,6 +7,7 @@ namespace Client_Updater.Tests
     using System.Linq;
     using System.Net;
     using System.Net.Sockets;
+    using System.ServiceProcess;
     using System.Threading;
     using Xunit;
 
@@ -18,6 +19,7 @@ namespace Client_Updater.Tests
 
         private readonly List<string> requests = new List<string>();
         private string site;
+        private ServiceControllerStatus? managerWhileMasterDownloads;
 
         [Fact]
         public void BackgroundStartUpdatesEachComponentFromTheSite()
@@ -28,6 +30,7 @@ namespace Client_Updater.Tests
             Directory.CreateDirectory(install);
             Publish("pushtech", 3, "push.dll", "push.pdb.gz");
             Publish("client", 2, "client.dll", "../x");
+            Publish("master", 4, "manager.dll");
             Publish("gui", 5, "gui.dll");
             Publish("custom", 7, "custom.cfg");
             File.WriteAllText(Path.Combine(site, "x"), "outside");
@@ -41,18 +44,24 @@ namespace Client_Updater.Tests
                     key.SetValue("installdir", install);
                     key.SetValue("updatesite", updatesite);
                     key.SetValue("clientversion", "1");
-                    key.SetValue("masterversion", "0");
+                    key.SetValue("masterversion", "1");
                     key.SetValue("guiversion", "1");
                     key.SetValue("customversion", "1");
                 }
                 using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PushtechKeyPath))
                     key.SetValue("pushversion", "1");
 
+                var manager = new ServiceController { ServiceName = "SPS-Manager" };
+                manager.Start();
+
                 bckupdater.update();
 
                 Assert.Equal("push.dll", File.ReadAllText(Path.Combine(install, "provisioning", "push.dll")));
                 Assert.Equal("push.pdb.gz", File.ReadAllText(Path.Combine(install, "provisioning", "push.pdb")));
                 Assert.Equal("client.dll", File.ReadAllText(Path.Combine(install, "client.dll")));
+                Assert.Equal("manager.dll", File.ReadAllText(Path.Combine(install, "manager.dll")));
+                Assert.Equal(ServiceControllerStatus.Stopped, managerWhileMasterDownloads);
+                Assert.Equal(ServiceControllerStatus.Running, manager.Status);
                 Assert.Equal("gui.dll", File.ReadAllText(Path.Combine(install, "gui.dll")));
                 Assert.Equal("custom.cfg", File.ReadAllText(Path.Combine(install, "custom.cfg")));
                 Assert.False(File.Exists(Path.Combine(root, "x")));
@@ -60,7 +69,8 @@ namespace Client_Updater.Tests
                 Assert.Equal("2", Value(KeyPath, "clientversion"));
                 Assert.Equal("5", Value(KeyPath, "guiversion"));
                 Assert.Equal("7", Value(KeyPath, "customversion"));
-                Assert.Equal("0", Value(UninstallPath + @"\SPS", "DisplayVersion"));
+                Assert.Equal("4", Value(KeyPath, "masterversion"));
+                Assert.Equal("4", Value(UninstallPath + @"\SPS", "DisplayVersion"));
 
                 lock (requests) requests.Clear();
                 bckupdater.update();
@@ -113,6 +123,8 @@ namespace Client_Updater.Tests
                     catch { return; }
                     string path = context.Request.Url.AbsolutePath;
                     lock (requests) requests.Add(path);
+                    if (path == "/master/manager.dll")
+                        managerWhileMasterDownloads = new ServiceController { ServiceName = "SPS-Manager" }.Status;
                     string file = Path.Combine(site, path.TrimStart('/'));
                     if (File.Exists(file))
                     {
