@@ -97,7 +97,7 @@ namespace Client_Updater
             var installLocation2 = @"C:\Program Files\WELTERIA Cloud\Password Sender";
             var displayicon = @"C:\Program Files\WELTERIA Cloud\Password Sender\images\WELTERIA_CLOUD.ico";
             var uninstallString = @"C:\Program Files\WELTERIA Cloud\Password Sender\SPSuninstaller.exe";
-            string displayVersion = myKey.GetValue("masterversion").ToString();
+            string displayVersion = Convert.ToString(myKey.GetValue("masterversion"));
             RegisterControlPanelProgram(installLocation1, installLocation2, displayicon, uninstallString, appName, displayVersion);
         }
         
@@ -154,10 +154,11 @@ namespace Client_Updater
                     if (newpushversion > pushversion)
                     {
                         configchanged = true;
+                        StreamReader SR = null;
                         try
                         {
                             Downloadhttp(curpath + @"filelist.txt", @"pushtech/filelist.txt");
-                            StreamReader SR = new StreamReader(curpath + "/filelist.txt");
+                            SR = new StreamReader(curpath + "/filelist.txt");
                             while ((nextfile = SR.ReadLine()) != null)
                             {
                                 if (!IsInsideFolder(curpath + @"provisioning\", nextfile))
@@ -176,6 +177,7 @@ namespace Client_Updater
                         }
                         catch
                         {
+                            SR?.Close();
                             return;
                         }
                     }
@@ -195,10 +197,11 @@ namespace Client_Updater
                     if (newclientversion > clientversion)
                     {
                         configchanged = true;
+                        StreamReader SR = null;
                         try
                         {
                             Downloadhttp(curpath + @"filelist.txt", @"client/filelist.txt");
-                            StreamReader SR = new StreamReader(curpath + "/filelist.txt");
+                            SR = new StreamReader(curpath + "/filelist.txt");
                             while ((nextfile = SR.ReadLine()) != null)
                             {
                                 if (!IsInsideFolder(curpath, nextfile))
@@ -212,6 +215,7 @@ namespace Client_Updater
                         }
                         catch
                         {
+                            SR?.Close();
                             return;
                         }
                     }
@@ -233,9 +237,10 @@ namespace Client_Updater
                         configchanged = true;
                         controller.MachineName = ".";
                         controller.ServiceName = "SPS-Manager";
+                        bool startmanagersyntezis = false;
+                        StreamReader SR = null;
                         try
                         {
-                            bool startmanagersyntezis = false;
                             if (controller.Status == ServiceControllerStatus.Running)
                             {
                                 if (!stopmanagerservice())
@@ -245,7 +250,7 @@ namespace Client_Updater
                                 startmanagersyntezis = true;
                             }
                             Downloadhttp(curpath + @"filelist.txt", @"master/filelist.txt");
-                            StreamReader SR = new StreamReader(curpath + "/filelist.txt");
+                            SR = new StreamReader(curpath + "/filelist.txt");
                             while ((nextfile = SR.ReadLine()) != null)
                             {
                                 if (!IsInsideFolder(curpath, nextfile))
@@ -261,6 +266,9 @@ namespace Client_Updater
                         }
                         catch (System.Exception )
                         {
+                            SR?.Close();
+                            if (startmanagersyntezis)
+                                startmanagerservice();
                             return;
                         }
                     }
@@ -280,10 +288,11 @@ namespace Client_Updater
                     if (newguiversion > guiversion)
                     {
                         configchanged = true;
+                        StreamReader SR = null;
                         try
                         {
                             Downloadhttp(curpath + @"filelist.txt", @"gui/filelist.txt");
-                            StreamReader SR = new StreamReader(curpath + "/filelist.txt");
+                            SR = new StreamReader(curpath + "/filelist.txt");
                             while ((nextfile = SR.ReadLine()) != null)
                             {
                                 if (!IsInsideFolder(curpath, nextfile))
@@ -297,6 +306,7 @@ namespace Client_Updater
                         }
                         catch
                         {
+                            SR?.Close();
                             return;
                         }
                     }
@@ -316,10 +326,11 @@ namespace Client_Updater
                     if (newcustomversion > customversion)
                     {
                         configchanged = true;
+                        StreamReader SR = null;
                         try
                         {
                             Downloadhttp(curpath + @"filelist.txt", @"custom/filelist.txt");
-                            StreamReader SR = new StreamReader(curpath + "/filelist.txt");
+                            SR = new StreamReader(curpath + "/filelist.txt");
                             while ((nextfile = SR.ReadLine()) != null)
                             {
                                 if (!IsInsideFolder(curpath, nextfile))
@@ -345,6 +356,7 @@ namespace Client_Updater
                         }
                         catch
                         {
+                            SR?.Close();
                             return;
                         }
                     }
@@ -556,7 +568,7 @@ namespace Client_Updater
         private static int mastertversion = (System.Convert.ToInt32(myKey.GetValue("masterversion")));
         private static int guiversion = (System.Convert.ToInt32(myKey.GetValue("guiversion")));
         private static int customversion = (System.Convert.ToInt32(myKey.GetValue("customversion")));
-        private static int pushversion = (System.Convert.ToInt32(myPushtechKey.GetValue("pushversion")));
+        private static int pushversion = (System.Convert.ToInt32(myPushtechKey?.GetValue("pushversion")));
         private static ServiceController controller = new ServiceController();
         private static bool custom = false;
         #endregion

@@ -76,10 +76,29 @@ namespace Client_Updater.Tests
                 bckupdater.update();
                 lock (requests) Assert.All(requests, path => Assert.EndsWith("/version.txt", path));
 
+                // Left open: on Mono, closing a second writable handle empties the key the updater holds.
+                Registry.LocalMachine.OpenSubKey(KeyPath, true).DeleteValue("masterversion");
+                Publish("custom", 8, "custom.cfg");
+                bckupdater.update();
+                Assert.Equal("", Value(UninstallPath + @"\SPS", "DisplayVersion"));
+
                 Publish("gui", 6, "missing.dll");
                 File.Delete(Path.Combine(site, "gui", "missing.dll"));
                 bckupdater.update();
                 Assert.Equal("5", Value(KeyPath, "guiversion"));
+
+                Publish("master", 5, "missing.dll");
+                File.Delete(Path.Combine(site, "master", "missing.dll"));
+                bckupdater.update();
+                Assert.Equal(ServiceControllerStatus.Running, manager.Status);
+
+                Registry.LocalMachine.DeleteSubKey(PushtechKeyPath);
+                Publish("client", 3, "client3.dll");
+                // A fresh start, so that the updater reads its keys again.
+                AppDomain fresh = AppDomain.CreateDomain("without pushtech", null, AppDomain.CurrentDomain.SetupInformation);
+                fresh.DoCallBack(bckupdater.update);
+                AppDomain.Unload(fresh);
+                Assert.True(File.Exists(Path.Combine(install, "client3.dll")));
             }
             finally
             {
