@@ -32,7 +32,7 @@ namespace Client_Updater
     private static int mastertversion = Convert.ToInt32(myKey?.GetValue("masterversion") ?? -1);
     private static int guiversion = Convert.ToInt32(myKey?.GetValue("guiversion") ?? -1);
     private static int customversion = Convert.ToInt32(myKey?.GetValue("customversion") ?? -1);
-    private static int pushversion = Convert.ToInt32(myPushtechKey?.GetValue("pushversion") ?? -1);
+    private static int pushversion = myPushtechKey == null ? 0 : Convert.ToInt32(myPushtechKey.GetValue("pushversion") ?? -1);
     private static ServiceController controller = new ServiceController();
 
     #endregion
@@ -230,11 +230,12 @@ namespace Client_Updater
           {
             dovers = true;
             _bw.ReportProgress(1);
+            StreamReader sr = null;
             try
             {
 
               Downloadhttp(installdir + "filelist.txt", "pushtech/filelist.txt");
-              StreamReader sr = new StreamReader(installdir + @"/filelist.txt");
+              sr = new StreamReader(installdir + @"/filelist.txt");
               while ((nextfile = sr.ReadLine()) != null)
               {
                 KillerProcess(nextfile);
@@ -252,6 +253,7 @@ namespace Client_Updater
             }
             catch (Exception)
             {
+              sr?.Close();
               _bw.ReportProgress(15);
               return;
             }
@@ -276,11 +278,12 @@ namespace Client_Updater
           {
             dovers = true;
             _bw.ReportProgress(1);
+            StreamReader sr = null;
             try
             {
 
               Downloadhttp(installdir + "filelist.txt", "client/filelist.txt");
-              StreamReader sr = new StreamReader(installdir + @"/filelist.txt");
+              sr = new StreamReader(installdir + @"/filelist.txt");
               while ((nextfile = sr.ReadLine()) != null)
               {
                 KillerProcess(nextfile);
@@ -298,6 +301,7 @@ namespace Client_Updater
             }
             catch
             {
+              sr?.Close();
               _bw.ReportProgress(11);
               return;
             }
@@ -334,10 +338,11 @@ namespace Client_Updater
                 if (!stopmanagerservice()) { _bw.ReportProgress(23); return; }
                 shouldrestart = true;
               }
+              StreamReader sr = null;
               try
               {
                 Downloadhttp(installdir + "filelist.txt", "master/filelist.txt");
-                StreamReader sr = new StreamReader(installdir + @"/filelist.txt");
+                sr = new StreamReader(installdir + @"/filelist.txt");
                 while ((nextfile = sr.ReadLine()) != null)
                 {
                   KillerProcess(nextfile);
@@ -355,6 +360,9 @@ namespace Client_Updater
               }
               catch (Exception)
               {
+                sr?.Close();
+                if (shouldrestart)
+                  startmanagerservice();
                 _bw.ReportProgress(12);
                 return;
               }
@@ -389,11 +397,12 @@ namespace Client_Updater
           {
             dovers = true;
             _bw.ReportProgress(3);
+            StreamReader sr = null;
             try
             {
 
               Downloadhttp(installdir + "filelist.txt", "gui/filelist.txt");
-              StreamReader sr = new StreamReader(installdir + @"/filelist.txt");
+              sr = new StreamReader(installdir + @"/filelist.txt");
               while ((nextfile = sr.ReadLine()) != null)
               {
                 KillerProcess(nextfile);
@@ -411,6 +420,7 @@ namespace Client_Updater
             }
             catch
             {
+              sr?.Close();
               _bw.ReportProgress(13);
               return;
             }
@@ -436,11 +446,12 @@ namespace Client_Updater
           {
             dovers = true;
             _bw.ReportProgress(4);
+            StreamReader sr = null;
             try
             {
 
               Downloadhttp(installdir + "filelist.txt", "custom/filelist.txt");
-              StreamReader sr = new StreamReader(installdir + @"/filelist.txt");
+              sr = new StreamReader(installdir + @"/filelist.txt");
               while ((nextfile = sr.ReadLine()) != null)
               {
                 if (nextfile != "Client Updater.exe")
@@ -468,6 +479,7 @@ namespace Client_Updater
             }
             catch
             {
+              sr?.Close();
               _bw.ReportProgress(14);
               return;
             }
