@@ -61,7 +61,7 @@ namespace Client_Updater
             proc.StartInfo = startInfo;
             proc.Start();
             System.Threading.Thread.Sleep(1000);
-            proc.Kill();
+            if (!proc.HasExited) proc.Kill();
 
             if (File.Exists(Path.Combine(Client_Updater.MainWindow.installdir, "runGUI.cmd")))
                 File.Delete(Path.Combine(Client_Updater.MainWindow.installdir, "runGUI.cmd"));
