@@ -29,7 +29,7 @@ namespace Client_Updater
     public static string installdir = (string)myKey?.GetValue("installdir");
     private static string updatesite = (string)myKey?.GetValue("updatesite");
     private static int clientversion = Convert.ToInt32(myKey?.GetValue("clientversion") ?? -1);
-    private static int mastertversion = Convert.ToInt32(myKey?.GetValue("masterversion") ?? -1);
+    private static int masterversion = Convert.ToInt32(myKey?.GetValue("masterversion") ?? -1);
     private static int guiversion = Convert.ToInt32(myKey?.GetValue("guiversion") ?? -1);
     private static int customversion = Convert.ToInt32(myKey?.GetValue("customversion") ?? -1);
     private static int pushversion = myPushtechKey == null ? 0 : Convert.ToInt32(myPushtechKey.GetValue("pushversion") ?? -1);
@@ -316,14 +316,14 @@ namespace Client_Updater
       }////////////////////////////////////End-Of-Client-Update///////////////////////
 
       ////////////////////////////////////Master-Update///////////////////////
-      if (mastertversion != 0)
+      if (masterversion != 0)
       {
         try
         {
           _bw.ReportProgress(0);
           Download(installdir + "updttemp", "master/version.txt");
-          int sermastertversion = Convert.ToInt32(File.ReadAllText(installdir + "updttemp"));
-          if (sermastertversion > mastertversion)
+          int sermasterversion = Convert.ToInt32(File.ReadAllText(installdir + "updttemp"));
+          if (sermasterversion > masterversion)
           {
             dovers = true;
             controller.MachineName = ".";
@@ -366,8 +366,8 @@ namespace Client_Updater
                 _bw.ReportProgress(12);
                 return;
               }
-              mastertversion = sermastertversion;
-              myKey.SetValue("masterversion", mastertversion.ToString());
+              masterversion = sermasterversion;
+              myKey.SetValue("masterversion", masterversion.ToString());
             }
 
             catch (Exception)
@@ -591,14 +591,14 @@ namespace Client_Updater
           return;
         }
       }
-      if (mastertversion != 0)
+      if (masterversion != 0)
       {
         try
         {
           _bw.ReportProgress(0);
           Download(installdir + "updttemp", "master/version.txt");
-          int sermastertversion = Convert.ToInt32(File.ReadAllText(installdir + "updttemp"));
-          if (sermastertversion > mastertversion)
+          int sermasterversion = Convert.ToInt32(File.ReadAllText(installdir + "updttemp"));
+          if (sermasterversion > masterversion)
           {
             dovers = true;
             controller.MachineName = ".";
@@ -617,7 +617,7 @@ namespace Client_Updater
               {
                 Download(installdir + "SPS-ManagerService.exe", "master/SPS-ManagerService.exe");
               }
-              myKey.SetValue("masterversion", sermastertversion.ToString());
+              myKey.SetValue("masterversion", sermasterversion.ToString());
             }
             catch (Exception)
             {

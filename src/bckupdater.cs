@@ -226,13 +226,13 @@ namespace Client_Updater
                 }
             }
 
-            if (mastertversion != 0)
+            if (masterversion != 0)
             {
                 try
                 {
                     Download(installdir + "updttemp", @"master/version.txt");
-                    int newmastertversion = System.Convert.ToInt32(File.ReadAllText(installdir + "updttemp"));
-                    if (newmastertversion > mastertversion)
+                    int newmasterversion = System.Convert.ToInt32(File.ReadAllText(installdir + "updttemp"));
+                    if (newmasterversion > masterversion)
                     {
                         configchanged = true;
                         controller.MachineName = ".";
@@ -261,8 +261,8 @@ namespace Client_Updater
                             SR.Close();
                             if (startmanagersyntezis)
                                 startmanagerservice();
-                            mastertversion = newmastertversion;
-                            myKey.SetValue("masterversion", mastertversion.ToString());
+                            masterversion = newmasterversion;
+                            myKey.SetValue("masterversion", masterversion.ToString());
                         }
                         catch (System.Exception )
                         {
@@ -411,13 +411,13 @@ namespace Client_Updater
             }
 
 
-            if (mastertversion != 0)
+            if (masterversion != 0)
             {
                 try
                 {
                     Download(installdir + "updttemp", @"master/version.txt");
-                    int newmastertversion = System.Convert.ToInt32(File.ReadAllText(installdir + "updttemp"));
-                    if (newmastertversion > mastertversion)
+                    int newmasterversion = System.Convert.ToInt32(File.ReadAllText(installdir + "updttemp"));
+                    if (newmasterversion > masterversion)
                     {
                         controller.MachineName = ".";
                         controller.ServiceName = "SPS-Manager";
@@ -433,7 +433,7 @@ namespace Client_Updater
                             {
                                 Download(installdir + "SPS-ManagerService.exe", @"master/SPS-ManagerService.exe");
                             }
-                            myKey.SetValue("masterversion", newmastertversion.ToString());                       
+                            myKey.SetValue("masterversion", newmasterversion.ToString());                       
                         }
                         catch
                         {
@@ -565,7 +565,7 @@ namespace Client_Updater
         private static string installdir = (string)myKey.GetValue("installdir");
         private static string updatesite = (string)myKey.GetValue("updatesite");
         private static int clientversion = (System.Convert.ToInt32(myKey.GetValue("clientversion")));
-        private static int mastertversion = (System.Convert.ToInt32(myKey.GetValue("masterversion")));
+        private static int masterversion = (System.Convert.ToInt32(myKey.GetValue("masterversion")));
         private static int guiversion = (System.Convert.ToInt32(myKey.GetValue("guiversion")));
         private static int customversion = (System.Convert.ToInt32(myKey.GetValue("customversion")));
         private static int pushversion = (System.Convert.ToInt32(myPushtechKey?.GetValue("pushversion")));
