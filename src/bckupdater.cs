@@ -237,7 +237,7 @@ namespace Client_Updater
                         configchanged = true;
                         controller.MachineName = ".";
                         controller.ServiceName = "SPS-Manager";
-                        bool startmanagersyntezis = false;
+                        bool shouldrestart = false;
                         StreamReader SR = null;
                         try
                         {
@@ -247,7 +247,7 @@ namespace Client_Updater
                                 {
                                     return;
                                 }
-                                startmanagersyntezis = true;
+                                shouldrestart = true;
                             }
                             Downloadhttp(curpath + @"filelist.txt", @"master/filelist.txt");
                             SR = new StreamReader(curpath + "/filelist.txt");
@@ -259,7 +259,7 @@ namespace Client_Updater
                                 Downloadhttp(curpath + nextfile, @"master/" + nextfile);
                             }
                             SR.Close();
-                            if (startmanagersyntezis)
+                            if (shouldrestart)
                                 startmanagerservice();
                             masterversion = newmasterversion;
                             myKey.SetValue("masterversion", masterversion.ToString());
@@ -267,7 +267,7 @@ namespace Client_Updater
                         catch (System.Exception )
                         {
                             SR?.Close();
-                            if (startmanagersyntezis)
+                            if (shouldrestart)
                                 startmanagerservice();
                             return;
                         }
