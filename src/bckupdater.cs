@@ -92,13 +92,13 @@ namespace Client_Updater
         private static void RegisterControlPanelProgram() {
 
             // get master version
-            var appName = "WELTERIA Cloud";
-            var installLocation1 = "SPS";
-            var installLocation2 = @"C:\Program Files\WELTERIA Cloud\Password Sender";
+            var publisher = "WELTERIA Cloud";
+            var appName = "SPS";
+            var installLocation = @"C:\Program Files\WELTERIA Cloud\Password Sender";
             var displayicon = @"C:\Program Files\WELTERIA Cloud\Password Sender\images\WELTERIA_CLOUD.ico";
             var uninstallString = @"C:\Program Files\WELTERIA Cloud\Password Sender\SPSuninstaller.exe";
             string displayVersion = Convert.ToString(myKey.GetValue("masterversion"));
-            RegisterControlPanelProgram(installLocation1, installLocation2, displayicon, uninstallString, appName, displayVersion);
+            RegisterControlPanelProgram(appName, installLocation, displayicon, uninstallString, publisher, displayVersion);
         }
         
         public static void RegisterControlPanelProgram(string appName, string installLocation, string displayicon, string uninstallString, string publisher, string displayVersion)
