@@ -217,7 +217,7 @@ namespace Client_Updater
       if (!Directory.Exists(installdir + @"/images")) Directory.CreateDirectory(installdir + @"/images");
       if (!Directory.Exists(installdir + @"/provisioning")) Directory.CreateDirectory(installdir + @"/provisioning");
       string nextfile;
-      bool dovers = false;
+      bool updated = false;
       ////////////////////////////////////////PushTech-Update///////////////////////
       if (pushversion != 0)
       {
@@ -228,7 +228,7 @@ namespace Client_Updater
           int serpushversion = Convert.ToInt32(File.ReadAllText(installdir + "updttemp"));
           if (serpushversion > pushversion)
           {
-            dovers = true;
+            updated = true;
             _bw.ReportProgress(1);
             StreamReader sr = null;
             try
@@ -276,7 +276,7 @@ namespace Client_Updater
           int serclientversion = Convert.ToInt32(File.ReadAllText(installdir + "updttemp"));
           if (serclientversion > clientversion)
           {
-            dovers = true;
+            updated = true;
             _bw.ReportProgress(1);
             StreamReader sr = null;
             try
@@ -325,7 +325,7 @@ namespace Client_Updater
           int sermasterversion = Convert.ToInt32(File.ReadAllText(installdir + "updttemp"));
           if (sermasterversion > masterversion)
           {
-            dovers = true;
+            updated = true;
             controller.MachineName = ".";
             controller.ServiceName = "SPS-Manager";
             _bw.ReportProgress(2);
@@ -395,7 +395,7 @@ namespace Client_Updater
           int serguiversion = Convert.ToInt32(File.ReadAllText(installdir + "updttemp"));
           if (serguiversion > guiversion)
           {
-            dovers = true;
+            updated = true;
             _bw.ReportProgress(3);
             StreamReader sr = null;
             try
@@ -444,7 +444,7 @@ namespace Client_Updater
           int sercustomversion = Convert.ToInt32(File.ReadAllText(installdir + "updttemp"));
           if (sercustomversion > customversion)
           {
-            dovers = true;
+            updated = true;
             _bw.ReportProgress(4);
             StreamReader sr = null;
             try
@@ -492,7 +492,7 @@ namespace Client_Updater
           return;
         }
       }///////////////////////////////End-Of-Custom-Update////////////////////////
-      if (dovers)
+      if (updated)
       {
         _bw.ReportProgress(6);
         RegisterControlPanelProgram();
@@ -560,7 +560,7 @@ namespace Client_Updater
 
     public void update_OLD()
     {
-      bool dovers = false;
+      bool updated = false;
       if (clientversion != 0)
       {
         try
@@ -570,7 +570,7 @@ namespace Client_Updater
           int serclientversion = Convert.ToInt32(File.ReadAllText(installdir + "updttemp"));
           if (serclientversion > clientversion)
           {
-            dovers = true;
+            updated = true;
             _bw.ReportProgress(1);
             try
             {
@@ -600,7 +600,7 @@ namespace Client_Updater
           int sermasterversion = Convert.ToInt32(File.ReadAllText(installdir + "updttemp"));
           if (sermasterversion > masterversion)
           {
-            dovers = true;
+            updated = true;
             controller.MachineName = ".";
             controller.ServiceName = "SPS-Manager";
             _bw.ReportProgress(2);
@@ -642,7 +642,7 @@ namespace Client_Updater
           int serguiversion = Convert.ToInt32(File.ReadAllText(installdir + "updttemp"));
           if (serguiversion > guiversion)
           {
-            dovers = true;
+            updated = true;
             _bw.ReportProgress(3);
             try
             {
@@ -672,7 +672,7 @@ namespace Client_Updater
           int sercustomversion = Convert.ToInt32(File.ReadAllText(installdir + "updttemp"));
           if (sercustomversion > customversion)
           {
-            dovers = true;
+            updated = true;
             _bw.ReportProgress(4);
             try
             {
@@ -694,7 +694,7 @@ namespace Client_Updater
           return;
         }
       }
-      if (dovers)
+      if (updated)
       {
         _bw.ReportProgress(6);
       }

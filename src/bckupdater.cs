@@ -133,7 +133,7 @@ namespace Client_Updater
         public static void update()
         {
             var nextfile = "";
-            bool selfupdatepossible = false;
+            bool deleteEXE = false;
             string curpath = myKey.GetValue("installdir").ToString();
             int logon = myKey.GetValue("hashpushenabled") == null ? 1 : 2;
 
@@ -143,7 +143,7 @@ namespace Client_Updater
                 Directory.CreateDirectory(curpath + "/images");
             if (!Directory.Exists(curpath + "/provisioning"))
                 Directory.CreateDirectory(curpath + "/provisioning");
-            bool configchanged = false;          
+            bool updated = false;          
 
             if (pushversion != 0)
             {
@@ -153,7 +153,7 @@ namespace Client_Updater
                     int newpushversion = System.Convert.ToInt32(File.ReadAllText(installdir + "updttemp"));
                     if (newpushversion > pushversion)
                     {
-                        configchanged = true;
+                        updated = true;
                         StreamReader SR = null;
                         try
                         {
@@ -196,7 +196,7 @@ namespace Client_Updater
                     int newclientversion = System.Convert.ToInt32(File.ReadAllText(installdir + "updttemp"));
                     if (newclientversion > clientversion)
                     {
-                        configchanged = true;
+                        updated = true;
                         StreamReader SR = null;
                         try
                         {
@@ -234,7 +234,7 @@ namespace Client_Updater
                     int newmasterversion = System.Convert.ToInt32(File.ReadAllText(installdir + "updttemp"));
                     if (newmasterversion > masterversion)
                     {
-                        configchanged = true;
+                        updated = true;
                         controller.MachineName = ".";
                         controller.ServiceName = "SPS-Manager";
                         bool shouldrestart = false;
@@ -287,7 +287,7 @@ namespace Client_Updater
                     int newguiversion = System.Convert.ToInt32(File.ReadAllText(installdir + "updttemp"));
                     if (newguiversion > guiversion)
                     {
-                        configchanged = true;
+                        updated = true;
                         StreamReader SR = null;
                         try
                         {
@@ -325,7 +325,7 @@ namespace Client_Updater
                     int newcustomversion = System.Convert.ToInt32(File.ReadAllText(installdir + "updttemp"));
                     if (newcustomversion > customversion)
                     {
-                        configchanged = true;
+                        updated = true;
                         StreamReader SR = null;
                         try
                         {
@@ -345,7 +345,7 @@ namespace Client_Updater
                                     RenameSelf();
                                     Thread.Sleep(2000);
                                     Downloadhttp(curpath + nextfile, @"custom/" + nextfile);
-                                    selfupdatepossible = true;
+                                    deleteEXE = true;
                                 }
                                 if (nextfile == "updateaction.exe")
                                     custom = true;
@@ -367,7 +367,7 @@ namespace Client_Updater
                 }
             }
 
-            if (configchanged)
+            if (updated)
             {
                 RegisterControlPanelProgram();
             }
@@ -379,7 +379,7 @@ namespace Client_Updater
                 }
             } catch { }
 
-            if (selfupdatepossible) DeleteSelf();
+            if (deleteEXE) DeleteSelf();
         }
 
         /// <summary>
