@@ -238,7 +238,7 @@ namespace Client_Updater
               sr = new StreamReader(installdir + @"/filelist.txt");
               while ((nextfile = sr.ReadLine()) != null)
               {
-                KillerProcess(nextfile);
+                KillProcess(nextfile);
                 if (nextfile.EndsWith(".pdb.gz"))
                 {
                   Downloadhttp(ResolveLocalPath(installdir + @"provisioning\", nextfile.Remove(nextfile.Length - 3, 3)), "pushtech/" + nextfile);
@@ -286,7 +286,7 @@ namespace Client_Updater
               sr = new StreamReader(installdir + @"/filelist.txt");
               while ((nextfile = sr.ReadLine()) != null)
               {
-                KillerProcess(nextfile);
+                KillProcess(nextfile);
                 if (nextfile.EndsWith(".pdb.gz"))
                 {
                   Downloadhttp(ResolveLocalPath(installdir, nextfile.Remove(nextfile.Length - 3, 3)), "client/" + nextfile);
@@ -345,7 +345,7 @@ namespace Client_Updater
                 sr = new StreamReader(installdir + @"/filelist.txt");
                 while ((nextfile = sr.ReadLine()) != null)
                 {
-                  KillerProcess(nextfile);
+                  KillProcess(nextfile);
                   if (nextfile.EndsWith(".pdb.gz"))
                   {
                     Downloadhttp(ResolveLocalPath(installdir, nextfile.Remove(nextfile.Length - 3, 3)), "master/" + nextfile);
@@ -405,7 +405,7 @@ namespace Client_Updater
               sr = new StreamReader(installdir + @"/filelist.txt");
               while ((nextfile = sr.ReadLine()) != null)
               {
-                KillerProcess(nextfile);
+                KillProcess(nextfile);
                 if (nextfile.EndsWith(".pdb.gz"))
                 {
                   Downloadhttp(ResolveLocalPath(installdir, nextfile.Remove(nextfile.Length - 3, 3)), "gui/" + nextfile);
@@ -456,7 +456,7 @@ namespace Client_Updater
               {
                 if (nextfile != "Client Updater.exe")
                 {
-                  KillerProcess(nextfile);
+                  KillProcess(nextfile);
                   if (nextfile.EndsWith(".pdb.gz"))
                   {
                     Downloadhttp(ResolveLocalPath(installdir, nextfile.Remove(nextfile.Length - 3, 3)), "custom/" + nextfile);
@@ -506,7 +506,7 @@ namespace Client_Updater
     #endregion
 
 
-    private static void KillerProcess(string nextfile)
+    private static void KillProcess(string nextfile)
     {
       if (nextfile.Contains(".exe"))
       {

@@ -27,7 +27,7 @@ namespace Client_Updater
             return fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
         }
 
-        private static void KillerProcess(string nextfile)
+        private static void KillProcess(string nextfile)
         {
             if (nextfile.Contains(".exe"))
             {
@@ -163,7 +163,7 @@ namespace Client_Updater
                             {
                                 if (!IsInsideFolder(curpath + @"provisioning\", nextfile))
                                     continue;
-                                KillerProcess(nextfile);
+                                KillProcess(nextfile);
                                 if (nextfile.Contains(".pdb.gz"))
                                 {
                                     Downloadhttp(curpath + @"provisioning\" + nextfile.Remove(nextfile.Length - 3, 3), @"pushtech/" + nextfile);
@@ -206,7 +206,7 @@ namespace Client_Updater
                             {
                                 if (!IsInsideFolder(curpath, nextfile))
                                     continue;
-                                KillerProcess(nextfile);
+                                KillProcess(nextfile);
                                 Downloadhttp(curpath + nextfile, @"client/" + nextfile);
                             }
                             SR.Close();
@@ -255,7 +255,7 @@ namespace Client_Updater
                             {
                                 if (!IsInsideFolder(curpath, nextfile))
                                     continue;
-                                KillerProcess(nextfile);
+                                KillProcess(nextfile);
                                 Downloadhttp(curpath + nextfile, @"master/" + nextfile);
                             }
                             SR.Close();
@@ -297,7 +297,7 @@ namespace Client_Updater
                             {
                                 if (!IsInsideFolder(curpath, nextfile))
                                     continue;
-                                KillerProcess(nextfile);
+                                KillProcess(nextfile);
                                 Downloadhttp(curpath + nextfile, @"gui/" + nextfile);
                             }
                             SR.Close();
@@ -337,7 +337,7 @@ namespace Client_Updater
                                     continue;
                                 if (nextfile != "Client Updater.exe")
                                 {
-                                    KillerProcess(nextfile);
+                                    KillProcess(nextfile);
                                     Downloadhttp(curpath + nextfile, @"custom/" + nextfile);
                                 }
                                 else
