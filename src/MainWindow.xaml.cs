@@ -754,9 +754,9 @@ namespace Client_Updater
       client.DownloadFile(updatesite.Trim('/') + "/" + httpfileName, localfileName);
     }
 
-    private void Download(string localfileName, string ftpfileName)
+    private void Download(string localfileName, string httpfileName)
     {
-      Downloadhttp(localfileName, ftpfileName);
+      Downloadhttp(localfileName, httpfileName);
     }
     #region Others
     private void Window_Closed(object sender, EventArgs e)

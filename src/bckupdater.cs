@@ -546,10 +546,10 @@ namespace Client_Updater
         /// Downloads a file from the update site.
         /// </summary>
         /// <param name="localfileName">The local name for the file</param>
-        /// <param name="ftpfileName">The file that is being downloaded from the network.</param>
-        private static void Download(string localfileName, string ftpfileName)
+        /// <param name="httpfileName">The file that is being downloaded from the network.</param>
+        private static void Download(string localfileName, string httpfileName)
         {
-                Downloadhttp(localfileName, ftpfileName);
+                Downloadhttp(localfileName, httpfileName);
         }
         #endregion
 
