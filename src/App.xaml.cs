@@ -52,7 +52,7 @@ namespace Client_Updater
 
         private static void RunGUI()
         {
-            runSPSsync();
+            WriteRunGUIcmd();
 
             System.Diagnostics.Process proc = new System.Diagnostics.Process();
             System.Diagnostics.ProcessStartInfo startInfo = new System.Diagnostics.ProcessStartInfo();
@@ -67,14 +67,14 @@ namespace Client_Updater
                 File.Delete(Path.Combine(Client_Updater.MainWindow.installdir, "runGUI.cmd"));
         }
 
-        private static void runSPSsync()
+        private static void WriteRunGUIcmd()
         {
-            FileInfo exeInfo = new FileInfo(Client_Updater.MainWindow.installdir);
+            FileInfo installdirInfo = new FileInfo(Client_Updater.MainWindow.installdir);
             if (File.Exists(Path.Combine(Client_Updater.MainWindow.installdir, "runGUI.cmd")))
                 File.Delete(Path.Combine(Client_Updater.MainWindow.installdir, "runGUI.cmd"));
             FileInfo cmdFile = new FileInfo(Path.Combine(Client_Updater.MainWindow.installdir, "runGUI.cmd"));
             StreamWriter SW = cmdFile.CreateText();
-            SW.Write("cd \"" + exeInfo.DirectoryName + "\"" + Environment.NewLine + "\"SPS GUI.exe\" " + Environment.NewLine);
+            SW.Write("cd \"" + installdirInfo.DirectoryName + "\"" + Environment.NewLine + "\"SPS GUI.exe\" " + Environment.NewLine);
             SW.Flush();
             SW.Close();
         }
