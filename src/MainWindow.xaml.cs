@@ -69,12 +69,11 @@ namespace Client_Updater
         pb.Visibility = Visibility.Visible;
         updateButton.IsEnabled = false;
         updateButton.Visibility = Visibility.Hidden;
-        var bw = new BackgroundWorker
+        _bw = new BackgroundWorker
         {
           WorkerReportsProgress = true,
           WorkerSupportsCancellation = true
         };
-        _bw = bw;
         _bw.DoWork += _bw_DoWork;
         _bw.ProgressChanged += _bw_ProgressChanged;
         _bw.RunWorkerCompleted += _bw_RunWorkerCompleted;
@@ -150,7 +149,7 @@ namespace Client_Updater
 
     private void _bw_ProgressChanged(object sender, ProgressChangedEventArgs e)
     {
-      switch (Int32.Parse(e.ProgressPercentage.ToString()))
+      switch (e.ProgressPercentage)
       {
         case 0:
           textInfo.Text = "Checking versions.";

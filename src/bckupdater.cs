@@ -564,11 +564,11 @@ namespace Client_Updater
         private static readonly RegistryKey myPushtechKey = Registry.LocalMachine.OpenSubKey("software\\welteria cloud\\pushtech", true);
         private static string installdir = (string)myKey.GetValue("installdir");
         private static string updatesite = (string)myKey.GetValue("updatesite");
-        private static int clientversion = (System.Convert.ToInt32(myKey.GetValue("clientversion")));
-        private static int masterversion = (System.Convert.ToInt32(myKey.GetValue("masterversion")));
-        private static int guiversion = (System.Convert.ToInt32(myKey.GetValue("guiversion")));
-        private static int customversion = (System.Convert.ToInt32(myKey.GetValue("customversion")));
-        private static int pushversion = (System.Convert.ToInt32(myPushtechKey?.GetValue("pushversion")));
+        private static int clientversion = System.Convert.ToInt32(myKey.GetValue("clientversion"));
+        private static int masterversion = System.Convert.ToInt32(myKey.GetValue("masterversion"));
+        private static int guiversion = System.Convert.ToInt32(myKey.GetValue("guiversion"));
+        private static int customversion = System.Convert.ToInt32(myKey.GetValue("customversion"));
+        private static int pushversion = System.Convert.ToInt32(myPushtechKey?.GetValue("pushversion"));
         private static ServiceController controller = new ServiceController();
         private static bool custom = false;
         #endregion
