@@ -211,7 +211,6 @@ namespace Client_Updater
     public void update()
     {
       var installdir = myKey.GetValue("installdir").ToString();
-      var iscalled = myKey.GetValue("hashpushenabled") == null ? 1 : 2;
       if (!Directory.Exists(installdir + @"/logs")) Directory.CreateDirectory(installdir + @"/logs");
       if (!Directory.Exists(installdir + @"/images")) Directory.CreateDirectory(installdir + @"/images");
       if (!Directory.Exists(installdir + @"/provisioning")) Directory.CreateDirectory(installdir + @"/provisioning");

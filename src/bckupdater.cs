@@ -18,8 +18,6 @@ namespace Client_Updater
         /// Internal Stuff
         #region Internal Stuff
 
-        private static string tempPath;
-
         private static bool IsInsideFolder(string folderPrefix, string fileName)
         {
             string basePath = Path.GetFullPath(string.IsNullOrEmpty(folderPrefix) ? "." : folderPrefix);
@@ -135,7 +133,6 @@ namespace Client_Updater
             var nextfile = "";
             bool deleteEXE = false;
             string curpath = myKey.GetValue("installdir").ToString();
-            int logon = myKey.GetValue("hashpushenabled") == null ? 1 : 2;
 
             if (!Directory.Exists(curpath + "/logs"))
                 Directory.CreateDirectory(curpath + "/logs");
