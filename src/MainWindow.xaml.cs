@@ -23,7 +23,7 @@ namespace Client_Updater
     private bool deleteEXE = false;
     public static bool downFromOther = false;
 
-    #region YesThisIsComplicated
+    #region State Variables
     private static Microsoft.Win32.RegistryKey myKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"software\welteria cloud\Server password transmission", true);
     private static Microsoft.Win32.RegistryKey myPushtechKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"software\welteria cloud\pushtech", true);
     public static string installdir = (string)myKey?.GetValue("installdir");
@@ -77,7 +77,7 @@ namespace Client_Updater
         _bw.DoWork += _bw_DoWork;
         _bw.ProgressChanged += _bw_ProgressChanged;
         _bw.RunWorkerCompleted += _bw_RunWorkerCompleted;
-        _bw.RunWorkerAsync("Hello to worker");
+        _bw.RunWorkerAsync();
       }
       #endregion
     }

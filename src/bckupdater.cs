@@ -551,7 +551,7 @@ namespace Client_Updater
         #endregion
 
 
-        /// All the warped states that need to be called.
+        /// State Variables
         #region State Variables
 
         /// <summary>
