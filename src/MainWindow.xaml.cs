@@ -524,13 +524,13 @@ namespace Client_Updater
     private void RegisterControlPanelProgram()
     {
       string installdir = myKey.GetValue("installdir").ToString();
-      string Company_strAppAuthor1 = "WELTERIA Cloud";
-      string Company_strAppName1 = "SPS";
-      string Company_strAppInstallLoc = installdir;
-      string Company_strAppIconFile = installdir + "\\images\\WELTERIA_CLOUD.ico";
-      string Company_strUninstallerFile = installdir + "SPSuninstaller.exe";
-      string Company_strDisplayVersion = myKey.GetValue("masterversion").ToString();
-      RegisterControlPanelProgram(Company_strAppName1, Company_strAppInstallLoc, Company_strAppIconFile, Company_strUninstallerFile, Company_strAppAuthor1, Company_strDisplayVersion);
+      string publisher = "WELTERIA Cloud";
+      string appName = "SPS";
+      string installLocation = installdir;
+      string displayicon = installdir + "\\images\\WELTERIA_CLOUD.ico";
+      string uninstallString = installdir + "SPSuninstaller.exe";
+      string displayVersion = myKey.GetValue("masterversion").ToString();
+      RegisterControlPanelProgram(appName, installLocation, displayicon, uninstallString, publisher, displayVersion);
     }
 
     public static void RegisterControlPanelProgram(string appName, string installLocation, string displayicon, string uninstallString, string publisher, string displayVersion)
